@@ -85,7 +85,6 @@ namespace PochipetaSetupStub.Tests
                 if (commandLine.Contains(installedExecutable) && commandLine.Contains("--tray-only")) found.Add(process);
                 else process.Dispose();
             }
-            started.AddRange(found);
             return found;
         }
 
