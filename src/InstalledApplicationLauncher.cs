@@ -58,30 +58,36 @@ namespace PochipetaSetupStub
             var processes = Process.GetProcessesByName("Pochipeta");
             if (processes.Length == 0) return true;
 
-            // Sent once over the pipe, not once per process.
-            RequestGracefulShutdown();
-            WaitForExit(processes, 3000);
-
-            foreach (var process in processes)
+            try
             {
-                if (HasExited(process)) continue;
-                try { process.CloseMainWindow(); } catch { }
-            }
-            WaitForExit(processes, 2000);
+                // Sent once over the pipe, not once per process.
+                RequestGracefulShutdown();
+                WaitForExit(processes, 3000);
 
-            foreach (var process in processes)
-            {
-                if (HasExited(process)) continue;
-                try { process.Kill(); } catch { return false; }
-            }
-            WaitForExit(processes, 2000);
+                foreach (var process in processes)
+                {
+                    if (HasExited(process)) continue;
+                    try { process.CloseMainWindow(); } catch { }
+                }
+                WaitForExit(processes, 2000);
 
-            foreach (var process in processes)
-            {
-                if (!HasExited(process)) return false;
-                process.Dispose();
+                foreach (var process in processes)
+                {
+                    if (HasExited(process)) continue;
+                    try { process.Kill(); } catch { return false; }
+                }
+                WaitForExit(processes, 2000);
+
+                foreach (var process in processes)
+                {
+                    if (!HasExited(process)) return false;
+                }
+                return true;
             }
-            return true;
+            finally
+            {
+                foreach (var process in processes) process.Dispose();
+            }
         }
 
         private static void RequestGracefulShutdown()
